@@ -217,7 +217,7 @@ namespace HelpViewerRedirector
 			{
 				string ddexeOldValue = (string)DDExecKey.GetValue("backup", "novalue");
 				if (ddexeOldValue != "novalue")
-					DDExecKey.SetValue("", "HelpLibAgent", RegistryValueKind.String);
+					DDExecKey.SetValue("", ddexeOldValue, RegistryValueKind.String);
 			}
 			Console.WriteLine("Unregistering complete");
 		}
@@ -238,8 +238,7 @@ namespace HelpViewerRedirector
 
 		static string GetExePath()
 		{
-			Process currentProcess = Process.GetCurrentProcess();
-			string path = currentProcess.MainModule.FileName;
+			string path = System.Reflection.Assembly.GetEntryAssembly().Location;
 			return path;
 		}
 
