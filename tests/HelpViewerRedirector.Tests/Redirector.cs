@@ -43,8 +43,15 @@ namespace HelpViewerRedirector.Tests
 			psi.EnvironmentVariables["MONO_REGISTRY_PATH"] = registry ?? NewFolder();
 			psi.EnvironmentVariables["http_proxy"] = proxy ?? "";
 			Process process = Process.Start(psi);
-			process.StandardInput.WriteLine();
-			process.StandardInput.Close();
+			try
+			{
+				process.StandardInput.WriteLine();
+				process.StandardInput.Close();
+			}
+			catch (IOException)
+			{
+				// it has ended without reading its input
+			}
 			return process;
 		}
 
