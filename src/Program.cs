@@ -217,7 +217,10 @@ namespace HelpViewerRedirector
 			{
 				string ddexeOldValue = (string)DDExecKey.GetValue("backup", "novalue");
 				if (ddexeOldValue != "novalue")
+				{
 					DDExecKey.SetValue("", ddexeOldValue, RegistryValueKind.String);
+					DDExecKey.DeleteValue("backup");
+				}
 			}
 			Console.WriteLine("Unregistering complete");
 		}
@@ -262,7 +265,7 @@ namespace HelpViewerRedirector
 					// this can't be a single call in LINQ because we must swith to a list
 					// before we can collect data from within lamda functions
 					List<XElement> sqlProd = (from div in Catalog.Descendants(w3ns + "div")
-											  where div.Attribute("class").Value == "product-group" &&
+											  where (string)div.Attribute("class") == "product-group" &&
 													div.Descendants(w3ns + "span").Any(s => s.Value == "SQL Server")
 											  select div).ToList();
 					if (sqlProd.Count == 0)
@@ -278,7 +281,7 @@ namespace HelpViewerRedirector
 					XDocument ProductPage = XDocument.Load(SQLProdURL);
 					// pull out the product elements that allow us to get to each product version
 					var products = (from div in ProductPage.Descendants(w3ns + "div")
-									where div.Attribute("class").Value == "product"
+									where (string)div.Attribute("class") == "product"
 									select div).ToList();
 
 					// each product version must be processed
@@ -287,7 +290,7 @@ namespace HelpViewerRedirector
 
 						// find the name of the product from the first span node
 						string ProdName = (from span in product.Elements(w3ns + "span")
-										   where span.Attribute("class").Value == "name"
+										   where (string)span.Attribute("class") == "name"
 										   select span).FirstOrDefault().Value;
 						Console.WriteLine("Processing books for {0}", ProdName);
 						// find teh URL for this product version
@@ -297,7 +300,7 @@ namespace HelpViewerRedirector
 						// all the books available for this version
 						XDocument ProdVerPage = XDocument.Load(pageURL);
 						var prodverBooks = (from div in ProdVerPage.Descendants(w3ns + "div")
-											where div.Attribute("class").Value == "book"
+											where (string)div.Attribute("class") == "book"
 											select div).ToList();
 
 						foreach (var book in prodverBooks)
@@ -323,9 +326,11 @@ namespace HelpViewerRedirector
 			{
 				WebRequest webRequest;
 				webRequest = WebRequest.Create(serviceURL);
-				var resStatus = (HttpWebResponse)webRequest.GetResponse();
-				if (resStatus.StatusCode != HttpStatusCode.OK && resStatus.StatusCode != HttpStatusCode.NotModified)
-					throw new Exception(String.Format("Invalid Response code  - {0}", resStatus.StatusCode));
+				using (var resStatus = (HttpWebResponse)webRequest.GetResponse())
+				{
+					if (resStatus.StatusCode != HttpStatusCode.OK && resStatus.StatusCode != HttpStatusCode.NotModified)
+						throw new Exception(String.Format("Invalid Response code  - {0}", resStatus.StatusCode));
+				}
 			}
 			catch (Exception e)
 			{
@@ -342,7 +347,7 @@ namespace HelpViewerRedirector
 			string targetFolder = Path.GetDirectoryName(GetExePath());
 			// get the title name for the book
 			string bookTitle = String.Format("{0}_{1}", ProdName, (from span in book.Elements(w3ns + "span")
-					 where span.Attribute("class").Value == "name"
+					 where (string)span.Attribute("class") == "name"
 					 select span).FirstOrDefault().Value);
 			Console.WriteLine("{0} - Generating import file",bookTitle);
 			// find teh URL for this book page
@@ -362,7 +367,7 @@ namespace HelpViewerRedirector
 			// file.
 			IEnumerable<XElement> BookDetailDiv = (from body in BookPage.Descendants(w3ns + "body")
 												   from div in body.Descendants(w3ns + "div")
-												   where div.Attribute("class").Value == "details"
+												   where (string)div.Attribute("class") == "details"
 												   select div);
 			if (BookDetailDiv.Count() == 0)
 				throw new Exception("Can't find Book Details Div to add the product");
@@ -371,7 +376,7 @@ namespace HelpViewerRedirector
 			prodDesc.SetAttributeValue("class", "product");
 			prodDesc.SetValue(ProdName);
 			XElement BookNameNode = (from span in BookDetailDiv.Elements(w3ns + "span")
-									 where span.Attribute("class").Value == "name"
+									 where (string)span.Attribute("class") == "name"
 									 select span).FirstOrDefault();
 			BookNameNode.Value = bookTitle;
 			BookDetailDiv.First().FirstNode.AddAfterSelf(prodDesc);
@@ -384,7 +389,7 @@ namespace HelpViewerRedirector
 		{
 			// find teh URL for a product from the node passed.
 			string link = (from anchor in book.Elements(w3ns + "a")
-						   where anchor.Attribute("class").Value == linkName
+						   where (string)anchor.Attribute("class") == linkName
 						   select anchor).FirstOrDefault().Attribute("href").Value;
 			return link;
 		}

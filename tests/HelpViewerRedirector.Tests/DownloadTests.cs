@@ -52,8 +52,12 @@ namespace HelpViewerRedirector.Tests
 		[Fact]
 		public void DownloadSavesEachSqlServerBook()
 		{
+			// the sample catalog's pages, each with a div that has no class as well
+			string catalog = Redirector.NewFolder();
+			foreach (string page in Directory.GetFiles(Path.Combine(Redirector.Stubs, "catalog")))
+				File.WriteAllText(Path.Combine(catalog, Path.GetFileName(page)), File.ReadAllText(page).Replace("</body>", "<div>Footer</div></body>"));
 			string exe = CopyExe();
-			Assert.Contains("Download Complete", Download(exe, Path.Combine(Redirector.Stubs, "catalog")));
+			Assert.Contains("Download Complete", Download(exe, catalog));
 			string folder = Path.GetDirectoryName(exe);
 			Assert.Equal(new[] { "SQL Server 2012_Database Engine.msha", "SQL Server 2012_Integration Services.msha", "SQL Server 2014_Database Engine.msha" },
 				Directory.GetFiles(folder, "*.msha").Select(Path.GetFileName).OrderBy(f => f));
