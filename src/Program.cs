@@ -202,7 +202,7 @@ namespace HelpViewerRedirector
 
 		}
 
-		static void UnregisterApplication(RegistryKey MSXHelpKey, RegistryKey DDExecKey)
+		static void UnregisterApplication(RegistryKey MSXHelpKey, RegistryKey DDEExecKey)
 		{
 			// work out what was originally registered and restore it
 			Console.WriteLine("Unregistering for help viewer requests");
@@ -213,29 +213,29 @@ namespace HelpViewerRedirector
 				MSXHelpKey.DeleteValue("backup");
 			}
 
-			if (DDExecKey != null)
+			if (DDEExecKey != null)
 			{
-				string ddexeOldValue = (string)DDExecKey.GetValue("backup", "novalue");
-				if (ddexeOldValue != "novalue")
+				string ddeexecOldValue = (string)DDEExecKey.GetValue("backup", "novalue");
+				if (ddeexecOldValue != "novalue")
 				{
-					DDExecKey.SetValue("", ddexeOldValue, RegistryValueKind.String);
-					DDExecKey.DeleteValue("backup");
+					DDEExecKey.SetValue("", ddeexecOldValue, RegistryValueKind.String);
+					DDEExecKey.DeleteValue("backup");
 				}
 			}
 			Console.WriteLine("Unregistering complete");
 		}
 
-		static void RegisterApplication(RegistryKey MSXHelpKey, RegistryKey DDExecKey, object val)
+		static void RegisterApplication(RegistryKey MSXHelpKey, RegistryKey DDEExecKey, object val)
 		{
 			Console.WriteLine("Getting path to the help viewer redirector ");
 			string path = GetExePath();
 			Console.WriteLine("Registering \"{0}\"\n as target for help viewer requests", path);
 			MSXHelpKey.SetValue("backup", val, RegistryValueKind.String);
 			MSXHelpKey.SetValue("", String.Format("\"{0}\" \"%1\"", path), RegistryValueKind.String);
-			if (DDExecKey != null)
+			if (DDEExecKey != null)
 			{
-				DDExecKey.SetValue("backup", DDExecKey.GetValue("", ""), RegistryValueKind.String);
-				DDExecKey.SetValue("", "HelpViewerRedirector", RegistryValueKind.String);
+				DDEExecKey.SetValue("backup", DDEExecKey.GetValue("", ""), RegistryValueKind.String);
+				DDEExecKey.SetValue("", "HelpViewerRedirector", RegistryValueKind.String);
 			}
 		}
 
