@@ -3,7 +3,6 @@ using Microsoft.Win32;
 using System.Diagnostics;
 using System.Xml.Linq;
 using System.Net;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
@@ -241,8 +240,7 @@ namespace HelpViewerRedirector
 
 		static string GetExePath()
 		{
-			string path = System.Reflection.Assembly.GetEntryAssembly().Location;
-			return path;
+			return System.Reflection.Assembly.GetEntryAssembly().Location;
 		}
 
 		#endregion
@@ -324,8 +322,7 @@ namespace HelpViewerRedirector
 			// check we can get the root of the download site.
 			try
 			{
-				WebRequest webRequest;
-				webRequest = WebRequest.Create(serviceURL);
+				WebRequest webRequest = WebRequest.Create(serviceURL);
 				using (var resStatus = (HttpWebResponse)webRequest.GetResponse())
 				{
 					if (resStatus.StatusCode != HttpStatusCode.OK && resStatus.StatusCode != HttpStatusCode.NotModified)
@@ -388,10 +385,9 @@ namespace HelpViewerRedirector
 		private static string GetLinkFromNode(XElement book, string linkName)
 		{
 			// find teh URL for a product from the node passed.
-			string link = (from anchor in book.Elements(w3ns + "a")
-						   where (string)anchor.Attribute("class") == linkName
-						   select anchor).FirstOrDefault().Attribute("href").Value;
-			return link;
+			return (from anchor in book.Elements(w3ns + "a")
+					where (string)anchor.Attribute("class") == linkName
+					select anchor).FirstOrDefault().Attribute("href").Value;
 		}
 
 		#endregion
